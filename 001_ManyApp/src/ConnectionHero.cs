@@ -5,8 +5,6 @@ using System.Windows.Media;
 
 namespace Many.App;
 
-public enum HeroMode { Discovering, Connected, Controlling }
-
 /// <summary>Our two screens facing each other with one shared cursor moving between them —
 /// visual place in either onboarding flow and the dashboard's hero.</summary>
 public sealed class ConnectionHero : FrameElement
@@ -61,7 +59,7 @@ public sealed class ConnectionHero : FrameElement
         dc.DrawLine(link, p0, p1);
 
         // discovery beacon rippling from our monitor
-        if (Mode == HeroMode.Discovering)
+        if (Mode == HeroMode.Searching)
             for (int i = 0; i < 2; i++)
             {
                 // Two ripples run half a cycle apart, each cycle lasting about 1.43 s. They take
@@ -73,7 +71,7 @@ public sealed class ConnectionHero : FrameElement
             }
 
         // cursor crossing between
-        if (Mode == HeroMode.Discovering)
+        if (Mode == HeroMode.Searching)
         {
             // Smoothstep easing with a cycle of about 1.67 s. Ten dots trail the head, each
             // lagging .018 behind.
@@ -161,7 +159,7 @@ public sealed class ConnectionHero : FrameElement
         // names and states
         Caption(dc, LocalName, localR, dpi, true);
         // An empty RemoteName draws no caption, because Caption returns early.
-        Caption(dc, Mode == HeroMode.Discovering ? "Looking for your other PC…" : RemoteName, remoteR, dpi, solidRemote);
+        Caption(dc, Mode == HeroMode.Searching ? "Looking for your other PC…" : RemoteName, remoteR, dpi, solidRemote);
     }
 
     private void DrawScreen(DrawingContext dc, Rect r, bool isLocal, bool solid, double dpi)

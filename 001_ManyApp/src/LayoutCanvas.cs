@@ -138,7 +138,7 @@ public sealed class LayoutCanvas : FrameworkElement
         var padX = bigW * 0.35;             // large, so a small layout can't hit the upper clamp
         var padY = bigH * 0.35;
 
-        var overallW = b.Width + 2 * padX, overallH = b.Height + 2 * padY;
+        double overallW = b.Width + 2 * padX, overallH = b.Height + 2 * padY;
         const double margin = 24;
         // The scale is capped at 0.22, and 30 px are kept clear at the bottom for the hint pill.
         // For example, a width of 1000 and overallW of 3264 give about 0.29, which is capped to
@@ -178,7 +178,7 @@ public sealed class LayoutCanvas : FrameworkElement
                 var tb = U(target.GlobalMonitors);
                 var mb = U(moving.GlobalMonitors);
                 // Each zone is half the smaller of the two screens deep.
-                var depth = Math.Min(mb.Width, tb.Width) * .5, thickSide = Math.Min(mb.Height, tb.Height) * .5;
+                double depth = Math.Min(mb.Width, tb.Width) * .5, thickSide = Math.Min(mb.Height, tb.Height) * .5;
                 var zones = new[] {
                     ToScreen(tb.Left - depth, tb.Top, depth, tb.Height),                         // 0 Left
                     ToScreen(tb.Right, tb.Top, depth, tb.Height),                                // 1 Right

@@ -221,7 +221,7 @@ public sealed class MainEngine : IDisposable
                 Log.Info(l.Peer.name + StringTable.GetString164() + string.Join(StringTable.GetString165(), mons.Select(r => $"{r.Width}{StringTable.GetString344()}{r.Height}{StringTable.GetString345()}{r.Left}{StringTable.GetString170()}{r.Top}")));
                 StateChanged?.Invoke();
                 break;
-            case Msg.InputAllowed:                 // pull: "am I still controllable?" — push if auto-kicked
+            case Msg.Config:                 // pull: "am I still controllable?" — push if auto-kicked
                 // A message without a second byte counts as not allowed.
                 var pull = m.Length > 1 && m[1] != 0;
                 _remoteAllows[id] = pull;

@@ -13,6 +13,8 @@ namespace Many.Core;
 ///   11    release-all
 ///   12    status (utf8)
 ///   13    config — peer receives input on/off
+///   14    file offer (JSON: the shared folder's files)
+///   15    file chunk (name, time, size, offset, bytes)
 /// </summary>
 public enum Msg : byte
 {
@@ -22,4 +24,5 @@ public enum Msg : byte
     /// </summary>
     Ping = 1, Pong, Screens,
     Enter, Leave, MoveAbs, Button, Wheel, Key, Text, ReleaseAll, Status, Config,
+    FileOffer, FileChunk,
 }

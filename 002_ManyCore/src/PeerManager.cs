@@ -109,7 +109,7 @@ public sealed class PeerManager : IDisposable
         if (buf[0] == '?' && answer) u.Send(Beacon('!'), ep);
       }
       catch (SocketException) when (!_stop) { Thread.Sleep(50); }
-      catch (ObjectDisposedException) { break; }
+      catch (Exception e) when (e is ObjectDisposedException || _stop) { break; }
       catch (Exception ex) when (!_stop) { Log.Warn("discovery: " + ex.Message); }
     }
   }
@@ -179,7 +179,7 @@ public sealed class PeerManager : IDisposable
         // Nodes silent for more than 20 s are not dialled.
         if ((DateTime.Now - p.LastSeen).TotalSeconds > 20 || now < p.NextTry || !ShouldDial(p)) continue;
         _dialing[p.Id] = 1;
-        ThreadPool.QueueUserWorkItem(_ => { try { DialPeer(p); } finally { _dialing.TryRemove(p.Id, out _); } });
+        ThreadPool.QueueUserWorkItem(_ => { try { DialPeer(p); } finally { _dialing.TryRemove(p.Id, out byte _); } });
       }
       Thread.Sleep(250);
     }
@@ -200,7 +200,7 @@ public sealed class PeerManager : IDisposable
       if (r == HandshakeResult.Ok) { p.LastGoodAddress = a; return; }
       // These results come from the node itself, so other addresses are not tried and the next
       // attempt waits 8 s; if every address merely fails, it waits 1 s.
-      if (r is HandshakeResult.WrongCode or HandshakeResult.Replaced or HandshakeResult.NotPaired) { p.NextTry = Environment.TickCount64 + 8000; return; }
+      if (r is HandshakeResult.WrongCode or HandshakeResult.Replaced or HandshakeResult.NeedPairing) { p.NextTry = Environment.TickCount64 + 8000; return; }
     }
     p.NextTry = Environment.TickCount64 + 1000;
   }
@@ -315,8 +315,9 @@ public sealed class PeerManager : IDisposable
     }
     link.Disconnected += OnLinkClosed;
     Log.Info($"linked {link.Peer.name} from {link.Remote.Address} ({(link.Outgoing ? "dialled" : "accepted")}) on {MediumName(link.Remote.Address)}");
-    link.Start();
+    // Handlers attach before the link reads, so the peer's first records reach them.
     LinkUp?.Invoke(link);
+    link.Start();
     // Closed only after the new link is current, so its close handler finds another link in _links
     // and raises no LinkDown.
     displaced?.Close("better medium for this node arrived");
@@ -359,7 +360,7 @@ public sealed class PeerManager : IDisposable
       // The "@up" key keeps an upgrade dial separate from the normal dial for the same node.
       if (wired == null || _dialing.ContainsKey(p.Id + "@up")) continue;
       _dialing[p.Id + "@up"] = 1;
-      ThreadPool.QueueUserWorkItem(_ => { try { DialAddress(wired, p.Port == 0 ? _s.Port : p.Port, p); } finally { _dialing.TryRemove(p.Id + "@up", out _); } });
+      ThreadPool.QueueUserWorkItem(_ => { try { DialAddress(wired, p.Port == 0 ? _s.Port : p.Port, p); } finally { _dialing.TryRemove(p.Id + "@up", out byte _); } });
     }
   }
 

@@ -255,7 +255,7 @@ public sealed class SecureLink : IDisposable
         lock (_qGate)
         {
             // Coalesce pointer motion ONLY: a MouseDown must be followed by its MouseUp.
-            if (msg[0] == (byte)Msg.Move && _queue.Count > 0 && _queue[^1][0] == (byte)Msg.Move)
+            if (msg[0] == (byte)Msg.MoveAbs && _queue.Count > 0 && _queue[^1][0] == (byte)Msg.MoveAbs)
                 _queue[^1] = msg;
             else
                 _queue.Add(msg);
@@ -264,8 +264,7 @@ public sealed class SecureLink : IDisposable
     }
 
     private static bool IsInput(byte t) =>
-        t == (byte)Msg.Key || t == (byte)Msg.Move || t == (byte)Msg.Button || t == (byte)Msg.Wheel
-        || t == (byte)Msg.DisplayMode;
+        t == (byte)Msg.Key || t == (byte)Msg.MoveAbs || t == (byte)Msg.Button || t == (byte)Msg.Wheel;
     /// <summary>Bulk: option 2's file content. Capped; waits for room rather than growing.</summary>
     public bool SendBulk(byte[] msg)
     {

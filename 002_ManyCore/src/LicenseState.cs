@@ -1,0 +1,5 @@
+namespace Many.Core;
+
+public enum LicenseState { Trial, TrialEnded, Licensed }
+
+public enum Plan { None, TwoPcs, Unlimited }
