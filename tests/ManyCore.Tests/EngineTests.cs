@@ -151,20 +151,19 @@ public class SecondaryEngineTests
     }
 
     [Fact]
-    public void InputIsDroppedWhileSharingIsOff()
+    public void InputIsDroppedWhileSharingIsOffButHeldKeysStillGoUp()
     {
         using var rig = new SecondaryRig();
+        var link = rig.Main.Link;
+        link.Send(MessageCodec.Key(0x42, 0x30, false, false));
+        Rig.Until(() => Stub.Injected().Count == 1);
         rig.Engine.SetInputSharing(false);
-        using var leaveHandled = new SemaphoreSlim(0);
-        rig.Engine.StateChanged += () => leaveHandled.Release();
-        rig.Main.Link.Send(MessageCodec.PositionMessage(Msg.Enter, 100, 200));
-        rig.Main.Link.Send(MessageCodec.Key(0x41, 0x1E, false, false));
-        // Leave still runs while sharing is off; once it has, the records before it were handled.
-        rig.Main.Link.Send(MessageCodec.Simple(Msg.Leave));
-        Assert.True(leaveHandled.Wait(5000));
-        rig.Engine.SetInputSharing(true);
-        rig.Main.Link.Send(MessageCodec.PositionMessage(Msg.Enter, 5, 6));
-        Rig.Until(() => Stub.Cursor() == (5, 6));
-        Assert.Single(Stub.Injected());
+        link.Send(MessageCodec.PositionMessage(Msg.Enter, 100, 200));
+        link.Send(MessageCodec.Key(0x41, 0x1E, false, false));
+        // ReleaseAll still runs; records are handled in order, so the two above were handled first.
+        link.Send(MessageCodec.Simple(Msg.ReleaseAll));
+        Rig.Until(() => Stub.Injected().Count == 2);
+        Assert.Equal([(0x42, 0u), (0x42, Native.KEYEVENTF_KEYUP)], Stub.Injected().Select(i => ((int)i.u.ki.wVk, i.u.ki.dwFlags)));
+        Assert.False(rig.Engine.Controlled);
     }
 }

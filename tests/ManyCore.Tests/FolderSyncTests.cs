@@ -8,7 +8,7 @@ public class FolderSyncTests
     public void FilesReachTheOtherPcWhenLinkedAndWhenWrittenLater()
     {
         FolderSync? mainSync = null, relaySync = null;
-        var (main, relay, ms, rs) = LinkTests.Linked((pm, s) =>
+        using var pair = LinkTests.Linked((pm, s) =>
         {
             if (s.Role == Role.MainPc)
             {
@@ -17,6 +17,7 @@ public class FolderSyncTests
             }
             else relaySync = new FolderSync(s, pm);
         });
+        var (ms, rs) = (pair.MainSettings, pair.RelaySettings);
         mainSync!.Start();
         relaySync!.Start();
         var arrived = Path.Combine(rs.SharedFolder, "notes.txt");
@@ -33,7 +34,5 @@ public class FolderSyncTests
 
         relaySync.Dispose();
         mainSync.Dispose();
-        relay.Dispose();
-        main.Dispose();
     }
 }

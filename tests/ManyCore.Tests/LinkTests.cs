@@ -55,7 +55,12 @@ public class LinkTests
     /// knows the main's address and code, and dials it at its own Settings.Port, which is set to the
     /// main's once the Relay is listening.
     /// </summary>
-    public static (PeerManager main, PeerManager relay, Settings mainSettings, Settings relaySettings) Linked(
+    public sealed record Pair(PeerManager Main, PeerManager Relay, Settings MainSettings, Settings RelaySettings) : IDisposable
+    {
+        public void Dispose() { Relay.Dispose(); Main.Dispose(); }
+    }
+
+    public static Pair Linked(
         Action<PeerManager, Settings>? beforeStart = null)
     {
         var ms = Rig.Pc(Role.MainPc, Rig.FreePort());
@@ -70,19 +75,19 @@ public class LinkTests
         relay.Start();
         rs.Port = ms.Port;
         host.LastAddress = "127.0.0.1";
-        return (main, relay, ms, rs);
+        return new Pair(main, relay, ms, rs);
     }
 
     [Fact]
     public void RelayDialsItsMainAndBothSeeTheLinkUp()
     {
         var up = new List<(string side, string id, string name)>();
-        var (main, relay, ms, rs) = Linked((pm, s) => pm.LinkUp += l => { lock (up) up.Add((s.DeviceName, l.Peer!.id, l.Peer.name)); });
-        Rig.Until(() => { lock (up) return up.Count == 2; });
-        Assert.Contains(("MainPc PC", rs.DeviceId, "Relay PC"), up);
-        Assert.Contains(("Relay PC", ms.DeviceId, "MainPc PC"), up);
-        main.Dispose();
-        relay.Dispose();
+        using var pair = Linked((pm, s) => pm.LinkUp += l => { lock (up) up.Add((s.DeviceName, l.Peer!.id, l.Peer.name)); });
+        // Discovery may have both PCs dial at once; each side then raises LinkUp for its links.
+        Rig.Until(() =>
+        {
+            lock (up) return up.Contains(("MainPc PC", pair.RelaySettings.DeviceId, "Relay PC")) && up.Contains(("Relay PC", pair.MainSettings.DeviceId, "MainPc PC"));
+        });
     }
 
     [Fact]
