@@ -130,11 +130,11 @@ public sealed class LicenseClient
 
     public async Task<(bool ok, string message)> Deactivate()
     {
-        string? key;
-        lock (_gate) key = _key;
+        string? key, activation;
+        lock (_gate) (key, activation) = (_key, _d.ActivationId);
         if (key == null) return (false, "There is no licence key on this PC.");
         var (status, body, error) = await Post("deactivate",
-            new { key, organization_id = Licensing.Polar.OrgId, activation_id = _d.ActivationId });
+            new { key, organization_id = Licensing.Polar.OrgId, activation_id = activation });
         if (error != null) return (false, error);
         // Not found means the server no longer holds this activation: the key is given up either way.
         if (status / 100 != 2 && status != 404) return (false, Reason(status, body));
@@ -145,11 +145,11 @@ public sealed class LicenseClient
     /// <summary>Checks a kept key with the server once a week, and drops it once the server no longer grants it.</summary>
     public async Task RevalidateIfDue()
     {
-        string? key;
-        lock (_gate) key = DateTime.UtcNow - _d.LastValidated < RevalidateEvery ? null : _key;
+        string? key, activation;
+        lock (_gate) (key, activation) = (DateTime.UtcNow - _d.LastValidated < RevalidateEvery ? null : _key, _d.ActivationId);
         if (key == null) return;
         var (status, body, error) = await Post("validate",
-            new { key, organization_id = Licensing.Polar.OrgId, activation_id = _d.ActivationId });
+            new { key, organization_id = Licensing.Polar.OrgId, activation_id = activation });
         // Unreachable or failing on its side: try again later rather than take the licence away.
         if (error != null || status >= 500) return;
         if (status / 100 == 2 && Text(body, "status") == "granted")
