@@ -11,7 +11,7 @@ namespace Many.App;
 
 /// <summary>
 /// The window App opens: first-run setup, then the main's map of screens or the secondary's list
-/// of mains, the sharing switches and the licence. Engine events arrive on other threads and are
+/// of mains, the sharing switches and the license. Engine events arrive on other threads and are
 /// moved to this window's thread before anything is shown.
 /// </summary>
 public sealed class MainWindow : Window
@@ -54,7 +54,7 @@ public sealed class MainWindow : Window
 
     private void OnPeerStatus(string id, string text) => Dispatcher.BeginInvoke(() => { _status[id] = text; Refresh(); });
 
-    /// <summary>Follows the running engine: App starts a new one when the role or the licence changes.</summary>
+    /// <summary>Follows the running engine: App starts a new one when the role or the license changes.</summary>
     private void Bind()
     {
         if (_boundMain != null) { _boundMain.StateChanged -= Later; _boundMain.PeerStatus -= OnPeerStatus; }
@@ -78,7 +78,7 @@ public sealed class MainWindow : Window
             var active = App.MainPc?.ActivePeer != null || App.Secondary?.Controlled == true;
             _pulse.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
             Add(Row(Heading(App.Settings.Role == Role.MainPc ? "This PC shares its mouse and keyboard" : "This PC is controlled from a main PC"), Free(_pulse)));
-            if (App.Locked) Add(Note("The trial has ended: mouse & keyboard sharing and shared folders are paused until a licence is added.", Brushes.Firebrick));
+            if (App.Locked) Add(Note("The trial has ended: mouse & keyboard sharing and shared folders are paused until a license is added.", Brushes.Firebrick));
             if (App.MainPc != null) MainSection(App.MainPc);
             if (App.Secondary != null) SecondarySection(App.Secondary);
             Add(Check("Share mouse & keyboard", App.Settings.InputSharing, App.SetInputSharing));
@@ -167,7 +167,7 @@ public sealed class MainWindow : Window
     private void LicenseSection()
     {
         var license = App.License;
-        Add(Heading("Licence"));
+        Add(Heading("License"));
         Add(Note(license.State switch
         {
             LicenseState.Trial => $"Trial: {license.DaysLeft} days left.",

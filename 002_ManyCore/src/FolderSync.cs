@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 
@@ -13,7 +14,8 @@ namespace Many.Core;
 /// </summary>
 public sealed class FolderSync : IDisposable
 {
-    private const int Piece = 512 * 1024;           // well under SecureLink's 1 MiB frame
+    private const int Piece = 64 * 1024;            // small, so input frames wait little between pieces
+    private const int OfferPiece = 256 * 1024;      // an offer goes in records well under SecureLink's 1 MiB frame
     private const string PartSuffix = ".many-part";
 
     private sealed record Entry(string p, long s, long m);
@@ -23,6 +25,7 @@ public sealed class FolderSync : IDisposable
     private readonly object _gate = new();
     private readonly Dictionary<string, (long size, long mtime)> _known = [];
     private readonly BlockingCollection<(SecureLink link, string rel)> _outbox = new();
+    private readonly ConditionalWeakTable<SecureLink, Dictionary<string, long>> _offers = new();
     private Timer? _scan;
     private Thread? _sender;
     private volatile bool _disposed;
@@ -47,7 +50,18 @@ public sealed class FolderSync : IDisposable
     private void OnLinkUp(SecureLink l)
     {
         l.Message += OnMessage;
-        l.Send(MessageCodec.Text(Msg.FileOffer, JsonSerializer.Serialize(Files())));
+        // The offer goes in pieces that each fit a frame; an empty piece ends it.
+        var piece = new List<Entry>();
+        var bytes = 0;
+        foreach (var e in FilesOrNone())
+        {
+            var n = JsonSerializer.SerializeToUtf8Bytes(e).Length + 1;
+            if (bytes + n > OfferPiece) { l.Send(MessageCodec.Text(Msg.FileOffer, JsonSerializer.Serialize(piece))); piece.Clear(); bytes = 0; }
+            piece.Add(e);
+            bytes += n;
+        }
+        if (piece.Count > 0) l.Send(MessageCodec.Text(Msg.FileOffer, JsonSerializer.Serialize(piece)));
+        l.Send(MessageCodec.Text(Msg.FileOffer, "[]"));
     }
 
     private void OnMessage(SecureLink l, byte[] m)
@@ -55,8 +69,12 @@ public sealed class FolderSync : IDisposable
         if (_disposed) return;
         if (m[0] == (byte)Msg.FileOffer)
         {
-            var theirs = JsonSerializer.Deserialize<List<Entry>>(MessageCodec.Text(m))!.ToDictionary(e => e.p, e => e.m);
-            foreach (var e in Files())
+            var piece = JsonSerializer.Deserialize<List<Entry>>(MessageCodec.Text(m))!;
+            var theirs = _offers.GetOrCreateValue(l);
+            foreach (var e in piece) theirs[e.p] = e.m;
+            if (piece.Count > 0) return;
+            _offers.Remove(l);
+            foreach (var e in FilesOrNone())
                 if (!theirs.TryGetValue(e.p, out var their) || their < e.m) _outbox.Add((l, e.p));
         }
         else if (m[0] == (byte)Msg.FileChunk) Receive(l, m);
@@ -68,6 +86,13 @@ public sealed class FolderSync : IDisposable
             .Where(f => !f.Name.EndsWith(PartSuffix))
             .Select(f => new Entry(Path.GetRelativePath(_root, f.FullName).Replace('\\', '/'), f.Length, f.LastWriteTimeUtc.Ticks))
             .ToList();
+
+    /// <summary>Files(), or none while the folder cannot be read (removed, say).</summary>
+    private List<Entry> FilesOrNone()
+    {
+        try { return Files(); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Warn("shared folder: " + e.Message); return []; }
+    }
 
     /// <summary>Null for a name that would land outside the folder.</summary>
     private string? Resolve(string rel)

@@ -13,7 +13,7 @@ namespace Many.Core;
 ///   11    release-all
 ///   12    status (utf8)
 ///   13    config — peer receives input on/off
-///   14    file offer (JSON: the shared folder's files)
+///   14    file offer (JSON: a piece of the shared folder's files; an empty piece ends the offer)
 ///   15    file chunk (name, time, size, offset, bytes)
 /// </summary>
 public enum Msg : byte

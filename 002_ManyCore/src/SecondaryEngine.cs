@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Runtime.CompilerServices;
 
 namespace Many.Core;
 
@@ -15,7 +16,8 @@ public sealed class SecondaryEngine : IDisposable
     private Timer? _timer;
     private volatile bool _controlled;
     private string? _pairingId;
-    private List<RectI> _lastSent = [];
+    // Per link, so every linked main gets a change.
+    private readonly ConditionalWeakTable<SecureLink, List<RectI>> _lastSent = new();
     public bool Controlled => _controlled;
 
     public SecondaryEngine(Settings s)
@@ -102,8 +104,8 @@ public sealed class SecondaryEngine : IDisposable
     private void SendScreens(SecureLink l, bool force)
     {
         var mons = Native.Monitors().Select(m => m.Bounds).ToList();
-        if (!force && mons.SequenceEqual(_lastSent)) return;
-        _lastSent = mons;
+        if (!force && _lastSent.TryGetValue(l, out var last) && mons.SequenceEqual(last)) return;
+        _lastSent.AddOrUpdate(l, mons);
         l.Send(MessageCodec.Screens(mons));
     }
 

@@ -28,7 +28,7 @@ public sealed class PairedHost
 /// <summary>This PC's settings, kept as JSON in Dir.</summary>
 public sealed class Settings
 {
-    /// <summary>The folder for settings, log, licence and cursor state.</summary>
+    /// <summary>The folder for settings, log, license and cursor state.</summary>
     public static string Dir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Many Desktops");
 

@@ -5,8 +5,8 @@ using Many.Core;
 namespace Secrets;
 
 /// <summary>
-/// The trial and the licence key. The trial runs from the first start and is kept in license.json
-/// in the folder handed in; a key is activated with the licence server's customer-portal API and
+/// The trial and the license key. The trial runs from the first start and is kept in license.json
+/// in the folder handed in; a key is activated with the license server's customer-portal API and
 /// kept on disk only through DpapiProtector.
 /// </summary>
 public sealed class LicenseClient
@@ -107,7 +107,7 @@ public sealed class LicenseClient
     public async Task<(bool ok, string message)> Activate(string key, string pcLabel, string deviceId)
     {
         key = key.Trim();
-        if (key.Length == 0) return (false, "Enter a licence key.");
+        if (key.Length == 0) return (false, "Enter a license key.");
         var (status, body, error) = await Post("activate",
             new { key, organization_id = Licensing.Polar.OrgId, label = pcLabel, meta = new { device_id = deviceId } });
         if (error != null) return (false, error);
@@ -132,14 +132,14 @@ public sealed class LicenseClient
     {
         string? key, activation;
         lock (_gate) (key, activation) = (_key, _d.ActivationId);
-        if (key == null) return (false, "There is no licence key on this PC.");
+        if (key == null) return (false, "There is no license key on this PC.");
         var (status, body, error) = await Post("deactivate",
             new { key, organization_id = Licensing.Polar.OrgId, activation_id = activation });
         if (error != null) return (false, error);
         // Not found means the server no longer holds this activation: the key is given up either way.
         if (status / 100 != 2 && status != 404) return (false, Reason(status, body));
         Drop();
-        return (true, "The licence key was removed from this PC.");
+        return (true, "The license key was removed from this PC.");
     }
 
     /// <summary>Checks a kept key with the server once a week, and drops it once the server no longer grants it.</summary>
@@ -150,7 +150,7 @@ public sealed class LicenseClient
         if (key == null) return;
         var (status, body, error) = await Post("validate",
             new { key, organization_id = Licensing.Polar.OrgId, activation_id = activation });
-        // Unreachable or failing on its side: try again later rather than take the licence away.
+        // Unreachable or failing on its side: try again later rather than take the license away.
         if (error != null || status >= 500) return;
         if (status / 100 == 2 && Text(body, "status") == "granted")
         {
@@ -187,7 +187,7 @@ public sealed class LicenseClient
             try { if (text.Length > 0) body = JsonDocument.Parse(text).RootElement; } catch (JsonException) { }
             return ((int)r.StatusCode, body, null);
         }
-        catch (Exception e) { return (0, default, "The licence server could not be reached: " + e.Message); }
+        catch (Exception e) { return (0, default, "The license server could not be reached: " + e.Message); }
     }
 
     private static string Text(JsonElement e, string name) =>
@@ -196,7 +196,7 @@ public sealed class LicenseClient
     private static string Reason(int status, JsonElement body)
     {
         var detail = Text(body, "detail");
-        return detail.Length > 0 ? detail : $"The licence server refused the key (HTTP {status}).";
+        return detail.Length > 0 ? detail : $"The license server refused the key (HTTP {status}).";
     }
 
     private void Drop()

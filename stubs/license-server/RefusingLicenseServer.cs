@@ -1,4 +1,4 @@
-// Stand-in for the licence server's customer-portal licence-key endpoints (activate, validate,
+// Stand-in for the license server's customer-portal license-key endpoints (activate, validate,
 // deactivate), for tests on this machine. It knows no key, so it refuses every request as the
 // real server refuses an unknown key: 404 with a JSON body whose "detail" gives the reason.
 using System.Net;
@@ -28,7 +28,7 @@ public sealed class RefusingLicenseServer : IDisposable
         Url = $"http://127.0.0.1:{port}";
         _http.Prefixes.Add(Url + "/");
         _http.Start();
-        new Thread(Serve) { IsBackground = true, Name = "licence server stand-in" }.Start();
+        new Thread(Serve) { IsBackground = true, Name = "license server stand-in" }.Start();
     }
 
     private void Serve()
