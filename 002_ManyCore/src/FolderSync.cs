@@ -50,18 +50,20 @@ public sealed class FolderSync : IDisposable
     private void OnLinkUp(SecureLink l)
     {
         l.Message += OnMessage;
-        // The offer goes in pieces that each fit a frame; an empty piece ends it.
-        var piece = new List<Entry>();
+        // The offer goes in pieces that each fit a frame; an empty piece ends it. Each entry is
+        // serialized once, and its JSON (ASCII, as the serializer escapes) measures the piece.
+        var piece = new List<string>();
         var bytes = 0;
+        void SendPiece() { l.Send(MessageCodec.Text(Msg.FileOffer, "[" + string.Join(",", piece) + "]")); piece.Clear(); bytes = 0; }
         foreach (var e in FilesOrNone())
         {
-            var n = JsonSerializer.SerializeToUtf8Bytes(e).Length + 1;
-            if (bytes + n > OfferPiece) { l.Send(MessageCodec.Text(Msg.FileOffer, JsonSerializer.Serialize(piece))); piece.Clear(); bytes = 0; }
-            piece.Add(e);
-            bytes += n;
+            var json = JsonSerializer.Serialize(e);
+            if (bytes + json.Length + 1 > OfferPiece) SendPiece();
+            piece.Add(json);
+            bytes += json.Length + 1;
         }
-        if (piece.Count > 0) l.Send(MessageCodec.Text(Msg.FileOffer, JsonSerializer.Serialize(piece)));
-        l.Send(MessageCodec.Text(Msg.FileOffer, "[]"));
+        if (piece.Count > 0) SendPiece();
+        SendPiece();
     }
 
     private void OnMessage(SecureLink l, byte[] m)
