@@ -527,13 +527,13 @@ public sealed class MainEngine : IDisposable
 
             if (_active == null)
             {
-                if (isUp && _swallowUp.Remove(vk)) return true;          // the matching down went remote
+                if (isUp ? _swallowUp.Remove(vk) : _swallowUp.Contains(vk)) return true;   // its down went remote: its repeats and up are kept from this PC
                 if (isUp) _localDown.Remove(vk); else _localDown.Add(vk);
                 return false;
             }
 
-            // A key held before the switch releases on this PC, where its down went.
-            if (isUp && _localDown.Remove(vk)) return false;             // was held before the switch
+            // A key held before the switch repeats and releases on this PC, where its down went.
+            if (isUp ? _localDown.Remove(vk) : _localDown.Contains(vk)) return false;   // was held before the switch
             var link = Peers.LinkTo(_active);
             // With no link, the key stays on this PC.
             if (link == null) return false;

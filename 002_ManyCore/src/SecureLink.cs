@@ -19,7 +19,8 @@ namespace Many.Core;
 ///      its own frames back as valid traffic.
 ///   4. Each side sends its device name sealed under those keys. It is only used as a label.
 ///   5. The pairing code is stretched with PBKDF2 (salt = the main's device id) and mixed into
-///      a second derivation; both sides prove it by encrypting a fixed token with the result.
+///      a second derivation; both sides prove it by encrypting a fixed token with the result,
+///      the dialling side first: the accepting side sends its proof only once that one opens.
 ///      A wrong code fails here (GCM can't be opened).
 ///
 /// Transport: 4-byte length-prefixed frames, AES-256-GCM with a per-direction 64-bit
@@ -184,7 +185,7 @@ public sealed class SecureLink : IDisposable
             CryptographicOperations.ZeroMemory(shared2);
             CryptographicOperations.ZeroMemory(prk2);
 
-            WriteFrame(Seal(AuthToken));
+            if (Outgoing) WriteFrame(Seal(AuthToken));
             byte[] proof = ReadFrame(256);
             if (proof.AsSpan().SequenceEqual(NoPair))
             {
@@ -193,8 +194,14 @@ public sealed class SecureLink : IDisposable
             }
             byte[] got;
             try { got = Open(proof); }
-            catch (Exception) { detail = "wrong pairing code"; return HandshakeResult.WrongCode; }
+            catch (Exception)
+            {
+                // The dialler is answered with a frame no code opens, so it still learns its code was wrong.
+                if (!Outgoing) try { WriteFrame(RandomNumberGenerator.GetBytes(AuthToken.Length + 16)); } catch { }
+                detail = "wrong pairing code"; return HandshakeResult.WrongCode;
+            }
             if (!got.AsSpan().SequenceEqual(AuthToken)) { detail = "wrong pairing code"; return HandshakeResult.WrongCode; }
+            if (!Outgoing) WriteFrame(Seal(AuthToken));
             // AEAD is proven, so move to long, untimed reads for the record stream.
             _stream.ReadTimeout = Timeout.Infinite;
             _stream.WriteTimeout = 5000;
@@ -421,8 +428,7 @@ public sealed class SecureLink : IDisposable
 
     public void Close(string reason)
     {
-        if (_closed) return;
-        _closed = true;
+        lock (_qGate) { if (_closed) return; _closed = true; }
         CloseReason = reason;
         try { _heart?.Dispose(); } catch { }
         try { _tcp.Client.Shutdown(SocketShutdown.Both); } catch { }

@@ -82,6 +82,25 @@ public class MainEngineTests
         Assert.Equal(rig.RelaySettings.DeviceId, rig.Engine.ActivePeer);
     }
 
+    [Fact]
+    public void AKeyHeldOverASwitchRepeatsAndGoesUpWhereItWentDown()
+    {
+        using var rig = new MainRig();
+        Assert.Equal(0, Stub.key(0xA0, 0x2A, 0));
+        Assert.True(rig.Cross());
+        rig.Relay.Next(Msg.Enter);
+        // Shift went down here: its auto-repeat and its up stay here.
+        Assert.Equal(0, Stub.key(0xA0, 0x2A, 0));
+        Assert.Equal(0, Stub.key(0xA0, 0x2A, MainRig.Up));
+        Assert.Equal(1, Stub.key(0x41, 0x1E, 0));
+        Assert.Equal(0x41, MessageCodec.ReadU16(rig.Relay.Next(Msg.Key), 1));
+        // A went down on the Relay: back here, its auto-repeat and its up are kept from this PC.
+        Stub.mouse(MainRig.Move, 940, 540);
+        rig.Relay.Next(Msg.Leave, Msg.Key);
+        Assert.Equal(1, Stub.key(0x41, 0x1E, 0));
+        Assert.Equal(1, Stub.key(0x41, 0x1E, MainRig.Up));
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -128,6 +147,19 @@ public class SecondaryEngineTests
         using var rig = new SecondaryRig();
         Assert.Equal([new RectI(0, 0, 1280, 1024), new RectI(1280, 0, 2560, 1024)], MessageCodec.ReadScreens(rig.Main.Next(Msg.Screens)));
         Assert.Equal(new byte[] { (byte)Msg.Config, 1 }, rig.Main.Next(Msg.Config));
+    }
+
+    [Fact]
+    public void EveryLinkedMainGetsAChangedLayout()
+    {
+        using var rig = new SecondaryRig();
+        var other = Rig.Pc(Role.MainPc, 0);
+        rig.Settings.PairedHosts.Add(new() { PeerId = other.DeviceId, Name = "Other", Code = other.PairCode });
+        using var second = PeerDouble.Dial(rig.Settings.Port, other, other.PairCode);
+        foreach (var main in new[] { rig.Main, second }) main.Next(Msg.Screens);
+        Stub.Monitors(new RectI(0, 0, 1920, 1080));
+        foreach (var main in new[] { rig.Main, second })
+            Assert.Equal([new RectI(0, 0, 1920, 1080)], MessageCodec.ReadScreens(main.Next(Msg.Screens, Msg.Config)));
     }
 
     [Fact]

@@ -7,7 +7,7 @@ namespace Many.Tests;
 public class LinkTests
 {
     /// <summary>Both ends of one loopback TCP connection, hand-shaking at once.</summary>
-    private static async Task<(HandshakeResult main, HandshakeResult relay, SecureLink mainLink, SecureLink relayLink)> Handshake(
+    private static async Task<(HandshakeResult main, HandshakeResult relay, SecureLink mainLink, SecureLink relayLink, TcpClient dial)> Handshake(
         Settings main, Settings relay, string? mainCode, string? relayCode)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -19,13 +19,13 @@ public class LinkTests
         var relayLink = new SecureLink(dial, outgoing: true);
         var m = Task.Run(() => mainLink.Handshake(main, _ => mainCode, out _));
         var r = relayLink.Handshake(relay, _ => relayCode, out _);
-        return (await m, r, mainLink, relayLink);
+        return (await m, r, mainLink, relayLink, dial);
     }
 
     [Fact]
     public async Task SameCodePairsAndCarriesRecords()
     {
-        var (m, r, mainLink, relayLink) = await Handshake(Rig.Pc(Role.MainPc, 0), Rig.Pc(Role.Relay, 0), "482913", "482913");
+        var (m, r, mainLink, relayLink, _) = await Handshake(Rig.Pc(Role.MainPc, 0), Rig.Pc(Role.Relay, 0), "482913", "482913");
         Assert.Equal((HandshakeResult.Ok, HandshakeResult.Ok), (m, r));
         var got = new TaskCompletionSource<byte[]>();
         relayLink.Message += (_, msg) => got.TrySetResult(msg);
@@ -44,9 +44,11 @@ public class LinkTests
     [InlineData(Role.MainPc, "482913", HandshakeResult.SameRole)]
     public async Task RefusedPairingsSayWhyOnBothSides(Role otherRole, string? otherCode, HandshakeResult expected)
     {
-        var (m, r, mainLink, relayLink) = await Handshake(Rig.Pc(Role.MainPc, 0), Rig.Pc(otherRole, 0), "482913", otherCode);
+        var (m, r, mainLink, relayLink, dial) = await Handshake(Rig.Pc(Role.MainPc, 0), Rig.Pc(otherRole, 0), "482913", otherCode);
         Assert.Equal((expected, expected), (m, r));
         mainLink.Dispose();
+        // A dialler that proved no code gets no proof from the PC it dialled, only the end of the stream.
+        if (otherCode == null) Assert.Equal(0, dial.GetStream().Read(new byte[64]));
         relayLink.Dispose();
     }
 
