@@ -33,8 +33,9 @@ public partial class App : System.Windows.Application
         _single = new Mutex(true, @"Local\ManyDesktop.Single", out var first);
         if (!first)
         {
-            using var ev = EventWaitHandle.OpenExisting(@"Local\ManyDesktop.Show");   // "start" → just surface
-            ev.Set();
+            // The first instance may not have made the event yet; then there is nothing to signal.
+            if (EventWaitHandle.TryOpenExisting(@"Local\ManyDesktop.Show", out var ev))   // "start" → just surface
+                using (ev) ev.Set();
             Shutdown();
             return;
         }

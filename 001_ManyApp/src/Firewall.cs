@@ -17,7 +17,7 @@ public static class Firewall
         get { try { return Windows.ApplicationModel.Package.Current != null; } catch { return false; } }
     }
 
-    public static bool RulesPresent()
+    public static bool RulesPresent(Core.Settings s)
     {
         if (IsPackaged) return true; // platform manages the rule
         try
@@ -33,7 +33,7 @@ public static class Firewall
             // The rule counts as present only if the verbose output names this executable and both
             // ports.
             return txt.Contains(Exe, StringComparison.OrdinalIgnoreCase)
-                && txt.Contains("24861")
+                && txt.Contains(s.Port.ToString())
                 && txt.Contains("24862");
         }
         catch { return false; }
@@ -58,10 +58,11 @@ public static class Firewall
             // afterwards with RulesPresent.
             var psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c " + cmd)
             { Verb = "runas", UseShellExecute = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden };
-            System.Diagnostics.Process.Start(psi)?.WaitForExit(20000);
+            using var p = System.Diagnostics.Process.Start(psi);
+            p?.WaitForExit(20000);
         }
         catch (System.ComponentModel.Win32Exception) { return false; } // UAC declined
-        var present = RulesPresent();
+        var present = RulesPresent(s);
         Core.Log.Info(present ? "firewall rules added (local subnet only)" : "firewall rules not added");
         return present;
     }

@@ -49,7 +49,7 @@ public sealed class LayoutCanvas : FrameworkElement
     /// Becoming visible only repaints; the render loop is hooked again only by a change of views,
     /// size or drag.
     /// </summary>
-    public LayoutCanvas() { ClipToBounds = true; Focusable = false; IsVisibleChanged += (_, _) => {
+    public LayoutCanvas() { ClipToBounds = true; Focusable = true; IsVisibleChanged += (_, _) => {
         if (IsVisible) InvalidateVisual(); else Hook(false); }; Unloaded += (_, _) => Hook(false); }
 
     // The map is only worth animating while something is actually moving; hooking on/off when
@@ -328,7 +328,8 @@ public sealed class LayoutCanvas : FrameworkElement
         _grabModel = new Point((m.X - _ox) / _scale, (m.Y - _oy) / _scale);
         _dragDx = _dragDy = 0; _settleId = null; _hoverId = null;
         UpdateSnap();
-        CaptureMouse(); Hook(true); e.Handled = true;
+        // Keyboard focus, so Escape reaches OnKeyDown and cancels the drag.
+        CaptureMouse(); Focus(); Hook(true); e.Handled = true;
     }
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e) => EndDrag(commit: true);
     protected override void OnLostMouseCapture(MouseEventArgs e) => EndDrag(commit: true);

@@ -104,7 +104,7 @@ public sealed class MainWindow : Window
             Button("The main PC: its mouse and keyboard are shared", () => { _roleChosen = true; App.SetRole(Role.MainPc); }),
             Button("A secondary PC: it is controlled from the main", () => { _roleChosen = true; App.SetRole(Role.Relay); })));
         if (_roleChosen) Add(Note(App.Settings.Role == Role.MainPc ? "This PC is the main." : "This PC is a secondary."));
-        _firewallOk ??= Firewall.RulesPresent();
+        _firewallOk ??= Firewall.RulesPresent(App.Settings);
         if (_firewallOk == false)
             Add(Button("Allow Many through the firewall (local network only)", () => { _firewallOk = Firewall.Allow(App.Settings); Refresh(); }));
         var start = Button("Start", () => { App.FinishOnboarding(); App.StartEngine(); });
