@@ -66,7 +66,7 @@ public sealed class SecureLink : IDisposable
         _stream = tcp.GetStream();
     }
 
-    public static void Tune(System.Net.Sockets.Socket s)
+    public static void Tune(Socket s)
     {
         s.NoDelay = true;
         s.SendBufferSize = 128 * 1024;
@@ -109,7 +109,7 @@ public sealed class SecureLink : IDisposable
             WriteFrame(mineBytes);
 
             byte[] theirBytes = ReadFrame(4096);
-            var theirs = JsonSerializer.Deserialize<Hello>((System.ReadOnlySpan<byte>)theirBytes);
+            var theirs = JsonSerializer.Deserialize<Hello>(theirBytes);
             if (theirs == null || theirs.MachineName != Protocol.Magic)
             {
                 detail = "this port is not a Many peer";
@@ -136,26 +136,26 @@ public sealed class SecureLink : IDisposable
             // Hash both Hellos with the main's first, so both sides agree on the salt, and put
             // the direction into `info`: each direction gets its own key, so no nonce is
             // reused under one key and a reflected frame fails authentication.
-            byte[] mineWire = me.Role == 0 ? mineBytes : theirBytes;
-            byte[] peerWire = me.Role == 0 ? theirBytes : mineBytes;
-            var infoMain = System.Text.Encoding.ASCII.GetBytes(me.Role == 0 ? "main->assistant" : "assistant->main");
-            var infoAsst = System.Text.Encoding.ASCII.GetBytes(me.Role == 0 ? "assistant->main" : "main->assistant");
+            byte[] mainWire = me.Role == Role.MainPc ? mineBytes : theirBytes;
+            byte[] relayWire = me.Role == Role.MainPc ? theirBytes : mineBytes;
+            var infoOut = Encoding.ASCII.GetBytes(me.Role == Role.MainPc ? "main->assistant" : "assistant->main");
+            var infoIn = Encoding.ASCII.GetBytes(me.Role == Role.MainPc ? "assistant->main" : "main->assistant");
 
             // First argument is the HASH, not the salt. With no salt the extract step
             // skips HMAC entirely and uses the raw IKM as the PRK, which is a shared secret
             // being fed to a MAC as though it were a key.
-            byte[] prk = HKDF.Extract(HashAlgorithmName.SHA256, shared, System.Security.Cryptography.SHA256.HashData([.. mineWire, .. peerWire]));
-            byte[] mainToAsst = HKDF.Expand(HashAlgorithmName.SHA256, prk, 32, infoMain);
-            byte[] asstToMain = HKDF.Expand(HashAlgorithmName.SHA256, prk, 32, infoAsst);
+            byte[] prk = HKDF.Extract(HashAlgorithmName.SHA256, shared, SHA256.HashData([.. mainWire, .. relayWire]));
+            byte[] outKey = HKDF.Expand(HashAlgorithmName.SHA256, prk, 32, infoOut);
+            byte[] inKey = HKDF.Expand(HashAlgorithmName.SHA256, prk, 32, infoIn);
             CryptographicOperations.ZeroMemory(shared);
             CryptographicOperations.ZeroMemory(prk);
 
             // ---- device-name exchange ----
             // Each side seals its name under its own direction key, once, with a zero nonce.
             // Until the code is proven the name is not authenticated: only ever a label.
-            WriteFrame(SealOnce(mainToAsst, Encoding.UTF8.GetBytes(me.DeviceName)));
+            WriteFrame(SealOnce(outKey, Encoding.UTF8.GetBytes(me.DeviceName)));
             {
-                var nameBytes = OpenOnce(asstToMain, ReadFrame(512));
+                var nameBytes = OpenOnce(inKey, ReadFrame(512));
                 string peerName = Encoding.UTF8.GetString(nameBytes);
                 Peer = theirs with { name = peerName.Length > 0 && peerName.Length <= 64 ? peerName : theirs.id };
                 theirs = Peer;
@@ -168,20 +168,17 @@ public sealed class SecureLink : IDisposable
                 detail = "not paired with this PC yet";
                 return HandshakeResult.NeedPairing;
             }
-            string mainId = me.Role == 0 ? me.DeviceId : theirs.id;
+            string mainId = me.Role == Role.MainPc ? me.DeviceId : theirs.id;
             byte[] pinKey = PinKeyCache.GetOrAdd(mainId + "\u0000" + code,
                 _ => Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(code), Encoding.UTF8.GetBytes("many:pin:" + mainId), 60_000, HashAlgorithmName.SHA256, 32));
 
-            using var peer2 = ECDiffieHellman.Create();
-            peer2.ImportSubjectPublicKeyInfo(Convert.FromBase64String(theirs.PublicKey), out _);
-            byte[] shared2 = ecdh.DeriveRawSecretAgreement(peer2.PublicKey);
-            byte[] sortedPeer = [.. mineWire, .. peerWire];
-            byte[] th2 = System.Security.Cryptography.SHA256.HashData(sortedPeer);
+            byte[] shared2 = ecdh.DeriveRawSecretAgreement(peer.PublicKey);
+            byte[] th2 = SHA256.HashData([.. mainWire, .. relayWire]);
             byte[] prk2 = HKDF.Extract(HashAlgorithmName.SHA256, [.. shared2, .. pinKey], th2);
             byte[] pinMain = HKDF.Expand(HashAlgorithmName.SHA256, prk2, 32, Encoding.ASCII.GetBytes("ok:main->asst"));
             byte[] pinAsst = HKDF.Expand(HashAlgorithmName.SHA256, prk2, 32, Encoding.ASCII.GetBytes("ok:asst->main"));
-            _tx = new AesGcm(me.Role == 0 ? pinMain : pinAsst, 16);
-            _rx = new AesGcm(me.Role == 0 ? pinAsst : pinMain, 16);
+            _tx = new AesGcm(me.Role == Role.MainPc ? pinMain : pinAsst, 16);
+            _rx = new AesGcm(me.Role == Role.MainPc ? pinAsst : pinMain, 16);
             CryptographicOperations.ZeroMemory(shared2);
             CryptographicOperations.ZeroMemory(prk2);
 
@@ -272,12 +269,12 @@ public sealed class SecureLink : IDisposable
 
     private static bool IsInput(byte t) =>
         t == (byte)Msg.Key || t == (byte)Msg.MoveAbs || t == (byte)Msg.Button || t == (byte)Msg.Wheel;
-    /// <summary>Bulk: option 2's file content. Capped; waits for room rather than growing.</summary>
+    /// <summary>Bulk: the shared folder's file content. Capped; waits for room rather than growing.</summary>
     public bool SendBulk(byte[] msg)
     {
         lock (_qGate)
         {
-            while (!_closed && _bulkBytes > BulkCap) System.Threading.Monitor.Wait(_qGate, 500);
+            while (!_closed && _bulkBytes > BulkCap) Monitor.Wait(_qGate, 500);
             if (_closed) return false;
             _bulk.Enqueue(msg);
             _bulkBytes += msg.Length;
@@ -314,17 +311,17 @@ public sealed class SecureLink : IDisposable
                     {
                         var b = _bulk.Dequeue(); _bulkBytes -= b.Length; _lastBulk = now;
                         batch.Add(b);
-                        System.Threading.Monitor.PulseAll(_qGate);
+                        Monitor.PulseAll(_qGate);
                     }
                 }
                 if (batch.Count == 0) { Thread.Sleep(5); continue; }   // nothing to send yet
                 wire.SetLength(0);
                 foreach (var m in batch)
                 {
-                    byte[] sealed2 = Seal(m);
-                    BinaryPrimitives.WriteInt32LittleEndian(hdr, sealed2.Length);
+                    byte[] sealedFrame = Seal(m);
+                    BinaryPrimitives.WriteInt32LittleEndian(hdr, sealedFrame.Length);
                     wire.Write(hdr);
-                    wire.Write(sealed2);
+                    wire.Write(sealedFrame);
                 }
                 batch.Clear();
                 _stream.Write(wire.GetBuffer(), 0, (int)wire.Length);
@@ -434,7 +431,7 @@ public sealed class SecureLink : IDisposable
         try { _tcp.Client.Shutdown(SocketShutdown.Both); } catch { }
         try { _tcp.Close(); } catch { }
         _qSignal.Set();
-        lock (_qGate) { _bulk.Clear(); _bulkBytes = 0; System.Threading.Monitor.PulseAll(_qGate); }
+        lock (_qGate) { _bulk.Clear(); _bulkBytes = 0; Monitor.PulseAll(_qGate); }
         if (Peer != null && _tx != null)
             Log.Info($"disconnected {Peer.name} ({Remote.Address}) {reason}");
         try { Disconnected?.Invoke(this); } catch { }
