@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using Resources;
 
 namespace Many.Core;
@@ -50,7 +48,7 @@ public sealed class MainEngine : IDisposable
     long _edgeSince;
     string? _edgeTarget;
     bool _locked;
-    System.Threading.Timer? _watch;
+    Timer? _watch;
 
     const uint VK_CONTROL = 0x11, VK_MENU = 0x12;
     const uint VK_LCONTROL = 0xA2, VK_RCONTROL = 0xA3, VK_LMENU = 0xA4, VK_RMENU = 0xA5;
@@ -83,7 +81,7 @@ public sealed class MainEngine : IDisposable
         _capture.OnKey = OnKey;
         _capture.Start();
         Peers.Start();
-        _watch = new System.Threading.Timer(_ => Watchdog(), null, 500, 500);
+        _watch = new Timer(_ => Watchdog(), null, 500, 500);
     }
 
     void RefreshLocalMonitors()
@@ -93,7 +91,7 @@ public sealed class MainEngine : IDisposable
         {
             _localMons = mons.Select(m => m.Bounds).ToList();
             // Falls back to the first monitor when none is flagged primary.
-            var prim = (mons.FirstOrDefault(m => m.Primary)?.Bounds ?? _localMons[0]);
+            var prim = mons.FirstOrDefault(m => m.Primary)?.Bounds ?? _localMons[0];
             // Park point is the centre of the primary monitor. Example: 1920x1080 at (0,0) gives
             // (960,540).
             _park = new Native.POINT { X = prim.Left + prim.Width / 2, Y = prim.Top + prim.Height / 2 };
@@ -223,10 +221,10 @@ public sealed class MainEngine : IDisposable
                 break;
             case Msg.Config:                 // pull: "am I still controllable?" — push if auto-kicked
                 // A message without a second byte counts as not allowed.
-                var pull = m.Length > 1 && m[1] != 0;
-                _remoteAllows[id] = pull;
-                Log.Info(l.Peer.name + StringTable.GetString9() + (pull ? StringTable.GetString167() : StringTable.GetString166()) + StringTable.GetString168());
-                if (!pull && _active == id) lock (_gate) GoLocal(_leftAt.X, _leftAt.Y, sendLeave: true);
+                var allows = m.Length > 1 && m[1] != 0;
+                _remoteAllows[id] = allows;
+                Log.Info(l.Peer.name + StringTable.GetString9() + (allows ? StringTable.GetString167() : StringTable.GetString166()) + StringTable.GetString168());
+                if (!allows && _active == id) lock (_gate) GoLocal(_leftAt.X, _leftAt.Y, sendLeave: true);
                 StateChanged?.Invoke();
                 break;
         }
@@ -573,11 +571,11 @@ public sealed class MainEngine : IDisposable
                     lock (_gate) GoLocal(_leftAt.X, _leftAt.Y, sendLeave: false);
                 else
                 {
-                    Native.GetCursorPos(out var now2);
+                    Native.GetCursorPos(out var cursor);
                     // While remote, a cursor that has drifted more than 40 px from _park with no
                     // hook event for 400 ms means the hook has stopped. It is reinstalled and the
                     // cursor re-parked.
-                    if ((Math.Abs(now2.X - _park.X) > 40 || Math.Abs(now2.Y - _park.Y) > 40)
+                    if ((Math.Abs(cursor.X - _park.X) > 40 || Math.Abs(cursor.Y - _park.Y) > 40)
                         && now - _capture.LastEventTick > 400)
                     { Log.Warn(StringTable.GetString179()); _capture.Reinstall(); Native.SetCursorPos(_park.X, _park.Y); }
                 }

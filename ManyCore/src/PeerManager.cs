@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -25,13 +26,13 @@ public sealed class PeerManager : IDisposable
   public event Action<SecureLink>? LinkUp;
   public event Action<SecureLink>? LinkDown;
   public event Action? Changed;
-  readonly System.Collections.Concurrent.ConcurrentDictionary<string, SeenPeer> _seen = new();
-  readonly System.Collections.Concurrent.ConcurrentDictionary<string, SecureLink> _links = new();
-  readonly System.Collections.Concurrent.ConcurrentDictionary<string, List<SecureLink>> _all = new();
-  readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> _dialing = new();
+  readonly ConcurrentDictionary<string, SeenPeer> _seen = new();
+  readonly ConcurrentDictionary<string, SecureLink> _links = new();
+  readonly ConcurrentDictionary<string, List<SecureLink>> _all = new();
+  readonly ConcurrentDictionary<string, byte> _dialing = new();
   /// <summary>Remote IP → (strikes, banned until). Five wrong codes from one address
   /// and it is ignored for ten minutes.</summary>
-  readonly System.Collections.Concurrent.ConcurrentDictionary<string, (int strikes, long until)> _badIps = new();
+  readonly ConcurrentDictionary<string, (int strikes, long until)> _badIps = new();
   public Func<SeenPeer, bool> ShouldDial = p => true;
 
   public PeerManager(Settings s, Func<Hello, string> codeFor)
@@ -205,7 +206,7 @@ public sealed class PeerManager : IDisposable
     p.NextTry = Environment.TickCount64 + 1000;
   }
 
-  readonly System.Collections.Concurrent.ConcurrentDictionary<string, long> _manualNext = new();
+  readonly ConcurrentDictionary<string, long> _manualNext = new();
   HandshakeResult DialAddress(string addr, int port, SeenPeer? p)
   {
     // Manual dials are retried no more than once every 3 s per address.
@@ -240,7 +241,7 @@ public sealed class PeerManager : IDisposable
     var id = link.Peer?.id;
     if (id != null)
     {
-      var q = _seen.GetOrAdd(id, _ => new SeenPeer { Id = id! });
+      var q = _seen.GetOrAdd(id, _ => new SeenPeer { Id = id });
       q.Name = link.Peer!.name; q.Role = link.Peer.role; q.LastSeen = DateTime.Now;
       // An accepted connection only shows the peer's outgoing port, so an unknown listening port
       // is assumed to equal ours.
