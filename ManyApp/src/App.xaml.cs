@@ -22,7 +22,7 @@ public partial class App : System.Windows.Application
     public static event Action? EngineChanged;   // the window re-binds when the role switches
 
     private static Mutex? _single;
-    private System.Windows.Forms.NotifyIcon? _tray;
+    private NotifyIcon? _tray;
     private MainWindow? _win;
 
     protected override void OnStartup(StartupEventArgs e)

@@ -14,9 +14,9 @@ public static class AutoStart
             using var key = Registry.CurrentUser.OpenSubKey(RunKey, true)!;
             // The path is quoted so spaces keep it one argument. DeleteValue with false ignores a
             // missing value.
-            if (on) key.SetValue("ManyDesktop", "\"" + System.Environment.ProcessPath + "\" --background");
+            if (on) key.SetValue("ManyDesktop", "\"" + Environment.ProcessPath + "\" --background");
             else key.DeleteValue("ManyDesktop", false);
         }
-        catch (System.Exception ex) { Core.Log.Warn("startup: " + ex.Message); }
+        catch (Exception ex) { Core.Log.Warn("startup: " + ex.Message); }
     }
 }

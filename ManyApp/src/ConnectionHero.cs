@@ -164,7 +164,7 @@ public sealed class ConnectionHero : FrameElement
 
     private void DrawScreen(DrawingContext dc, Rect r, bool isLocal, bool solid, double dpi)
     {
-        var edge = solid ? Ink.Grad(r) : (Brush)new SolidColorBrush(Ink.Slate);
+        var edge = solid ? Ink.Grad(r) : new SolidColorBrush(Ink.Slate);
         var pen = new Pen(edge, 1.8);
         // Dashed outline marks a screen that is not yet confirmed.
         if (!solid) pen.DashStyle = new DashStyle(new[] { 2.5, 3.0 }, 0);

@@ -8,7 +8,7 @@ namespace Many.App;
 public static class Firewall
 {
     public const string RuleName = "Many Desktop";
-    static string Exe => System.Environment.ProcessPath!;
+    static string Exe => Environment.ProcessPath!;
 
     public static bool IsPackaged
     {
@@ -34,7 +34,7 @@ public static class Firewall
             // ports.
             return txt.Contains(Exe, StringComparison.OrdinalIgnoreCase)
                 && txt.Contains(s.Port.ToString())
-                && txt.Contains("24862");
+                && txt.Contains(Core.PeerManager.DiscoveryPort.ToString());
         }
         catch { return false; }
     }
@@ -51,7 +51,7 @@ public static class Firewall
         string cmd = string.Join(" & ",
             $"netsh advfirewall firewall delete rule name=\"{RuleName}\"",
             $"netsh advfirewall firewall add rule name=\"{RuleName}\" dir=in action=allow program=\"{Exe}\" protocol=TCP localport={s.Port} remoteip=localsubnet {profile} enable=yes",
-            $"netsh advfirewall firewall add rule name=\"{RuleName}\" dir=in action=allow program=\"{Exe}\" protocol=UDP localport={24862} remoteip=localsubnet {profile} enable=yes");
+            $"netsh advfirewall firewall add rule name=\"{RuleName}\" dir=in action=allow program=\"{Exe}\" protocol=UDP localport={Core.PeerManager.DiscoveryPort} remoteip=localsubnet {profile} enable=yes");
         try
         {
             // "runas" requires shell execute, so output cannot be captured. The result is checked

@@ -107,7 +107,7 @@ public sealed class LayoutCanvas : FrameworkElement
     /// <summary>
     /// Aggregate throws on an empty sequence, so this needs at least one rectangle.
     /// </summary>
-    static RectI U(IEnumerable<RectI> r) => r.Aggregate((a, b) => a.Union(b));
+    static RectI Bounds(IEnumerable<RectI> r) => r.Aggregate((a, b) => a.Union(b));
 
     void ComputeFit()
     {
@@ -123,14 +123,14 @@ public sealed class LayoutCanvas : FrameworkElement
             all.AddRange(moving.Select(m => m.Offset((int)_dragDx, (int)_dragDy)));
             if (_snap is var sn and not null) all.AddRange(moving.Select(m => m.Offset(sn.Value.dx, sn.Value.dy)));
         }
-        var b = U(all);
+        var b = Bounds(all);
 
         // Scale the whole arrangement by one number so the layout keeps its physical proportions.
         // Blank room around the edge of the map is relative: a small arrangement must read as small
         // next to a bigger one, not be padded out to look alone in the middle of a huge window.
         int bigW = 0, bigH = 0;
         foreach (var v in _views.Where(v => !v.IsThisPc && v.GlobalMonitors.Count > 0))
-        { var vb = U(v.GlobalMonitors); bigW = Math.Max(bigW, vb.Width); bigH = Math.Max(bigH, vb.Height); }
+        { var vb = Bounds(v.GlobalMonitors); bigW = Math.Max(bigW, vb.Width); bigH = Math.Max(bigH, vb.Height); }
         // The fallback covers the case where only this PC has monitors.
         if (bigW == 0) { bigW = 1920; bigH = 1080; }
         // The padding comes from the largest other PC, not this arrangement. With a 1920x1080
@@ -175,8 +175,8 @@ public sealed class LayoutCanvas : FrameworkElement
             var moving = _views.FirstOrDefault(v => v.Id == _dragId);
             if (target is not null && moving is not null && target.GlobalMonitors.Count > 0)
             {
-                var tb = U(target.GlobalMonitors);
-                var mb = U(moving.GlobalMonitors);
+                var tb = Bounds(target.GlobalMonitors);
+                var mb = Bounds(moving.GlobalMonitors);
                 // Each zone is half the smaller of the two screens deep.
                 double depth = Math.Min(mb.Width, tb.Width) * .5, thickSide = Math.Min(mb.Height, tb.Height) * .5;
                 var zones = new[] {
@@ -360,7 +360,7 @@ public sealed class LayoutCanvas : FrameworkElement
 
         // A snap of (0,0) counts as no move whether it was computed or defaulted, so nothing is
         // reported and the screen only settles back.
-        if (!commit || (snap.dx == 0 && snap.Item2 == 0))
+        if (!commit || (snap.dx == 0 && snap.dy == 0))
         {
             // Nothing (or a cancelled drag): settle back over a couple of frames.
             _settleId = id; _settleX = _dragDx; _settleY = _dragDy;
@@ -369,7 +369,7 @@ public sealed class LayoutCanvas : FrameworkElement
         }
 
         // Apply the position right away, in one step.
-        _views = _views.Select(v => v.Id != id ? v : v with { GlobalMonitors = v.GlobalMonitors.Select(m => m.Offset(snap.dx, snap.Item2)).ToList() }).ToList();
+        _views = _views.Select(v => v.Id != id ? v : v with { GlobalMonitors = v.GlobalMonitors.Select(m => m.Offset(snap.dx, snap.dy)).ToList() }).ToList();
         _settleId = id; _settleX = settleX; _settleY = settleY;    // tiny per-screen settle
         Hook(true);
 
@@ -394,14 +394,14 @@ public sealed class LayoutCanvas : FrameworkElement
         var v = _views.First(x => x.Id == _dragId);
         var mine = v.GlobalMonitors;
         if (mine.Count == 0) { _snap = null; return; }
-        var mb = U(mine);
+        var mb = Bounds(mine);
         double cx = mb.Left + mb.Width / 2 + _dragDx, cy = mb.Top + mb.Height / 2 + _dragDy;   // the screen's centre
         var others = _views.Where(o => o.Id != v.Id && o.GlobalMonitors.Count > 0).ToList();
         if (others.Count == 0) { _snap = null; return; }
 
         // 1) The PC closest to the screen's centre decides which neighbour we'd attach to.
-        var target = others.OrderBy(o => DistToRect(U(o.GlobalMonitors), cx, cy)).First();
-        var tb = U(target.GlobalMonitors);
+        var target = others.OrderBy(o => DistToRect(Bounds(o.GlobalMonitors), cx, cy)).First();
+        var tb = Bounds(target.GlobalMonitors);
         _targetId = target.Id;
 
         // 2) Which side of that PC is the screen nearest? (so it attaches right where it's heading)
@@ -410,15 +410,15 @@ public sealed class LayoutCanvas : FrameworkElement
         _side = Math.Abs(ux) >= Math.Abs(uy) ? (ux < 0 ? 0 : 1) : (uy < 0 ? 2 : 3);
 
         // 3) Put it flush against that side, lined up where it's close.
-        var others2 = others.SelectMany(o => o.GlobalMonitors).ToList();
+        var otherMonitors = others.SelectMany(o => o.GlobalMonitors).ToList();
         var pos = PlaceAt(mb, tb, _side, mb.Left + _dragDx, mb.Top + _dragDy);
 
         // 4) If that spot is somehow taken, use the nearest free one of the four.
-        if (mine.Any(a => others2.Any(b => Overlaps(a.Offset(pos.dx, pos.dy), b))))
+        if (mine.Any(a => otherMonitors.Any(b => Overlaps(a.Offset(pos.dx, pos.dy), b))))
         {
             var free = Enumerable.Range(0, 4).Where(s => s != _side)
                 .Select(s => (side: s, off: PlaceAt(mb, tb, s, mb.Left + _dragDx, mb.Top + _dragDy)))
-                .Where(c => !mine.Any(a => others2.Any(b => Overlaps(a.Offset(c.off.dx, c.off.dy), b))))
+                .Where(c => !mine.Any(a => otherMonitors.Any(b => Overlaps(a.Offset(c.off.dx, c.off.dy), b))))
                 .OrderBy(c => Math.Pow(c.off.dx - _dragDx, 2) + Math.Pow(c.off.dy - _dragDy, 2)).ToList();
             if (free.Count > 0) { _side = free[0].side; pos = free[0].off; }
             else { pos = Snap(v, (int)_dragDx, (int)_dragDy); _side = -1; }
@@ -436,8 +436,8 @@ public sealed class LayoutCanvas : FrameworkElement
         double align = 14 / Math.Max(_scale, 0.001);                     // ~14 screen px counts as lined up
         // For example, a 1280-wide screen next to a 1920-wide one must keep 200 units of edge
         // shared.
-        int snap = (int)Math.Min(Math.Min(d.Width, t.Width), 200);       // how much of the edge must stay shared
-        int snapV = (int)Math.Min(Math.Min(d.Height, t.Height), 200);
+        int snap = Math.Min(Math.Min(d.Width, t.Width), 200);       // how much of the edge must stay shared
+        int snapV = Math.Min(Math.Min(d.Height, t.Height), 200);
 
         if (side is 0 or 1)
         {

@@ -70,7 +70,7 @@ public sealed class MainWindow : Window
     {
         // A drag on the map owns the mouse; the map is rebuilt once it has been dropped.
         if (_map.IsMouseCaptured) return;
-        var focused = Keyboard.FocusedElement as IInputElement;
+        var focused = Keyboard.FocusedElement;
         _root.Children.Clear();
         if (!File.Exists(Path.Combine(Settings.Dir, ".onboarded"))) Onboarding();
         else
